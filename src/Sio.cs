@@ -1,0 +1,117 @@
+using System;
+
+namespace BelveTia
+{
+    /// <summary>
+    /// Singleton front for the active transport. Con_TCP set beforehand chooses TCP; otherwise
+    /// serial is used.
+    /// </summary>
+    class Sio : IDisposable
+    {
+        private ISio mSio;
+
+        private static Sio m_oInstance = null;
+        public static Sio Instance
+        {
+            get
+            {
+                if (m_oInstance == null)
+                {
+                    m_oInstance = new Sio();
+                }
+                return m_oInstance;
+            }
+        }
+
+        public event EventHandler<byteEventArg> DataReceived;
+
+        public bool IsOpened()
+        {
+            if (mSio == null)
+            {
+                return false;
+            }
+            else
+            {
+                return mSio.IsOpened();
+            }
+        }
+
+        public bool Open(string Adress)
+        {
+            // An already open transport is reused, whatever address is passed.
+            if ((mSio != null) && mSio.IsOpened())
+            {
+                return true;
+            }
+
+            if (SioTCP.Con_TCP == false)
+            {
+                //连接COM口
+
+                if (mSio != null) mSio.Dispose();
+                mSio = new SioVCP();
+                // Con_TCP is overwritten with the open result, so after a successful serial open,
+                // the next Open takes the TCP branch.
+                SioTCP.Con_TCP = mSio.Open(Adress);
+            }
+            else
+            {
+                //连接TCP
+                mSio = new SioTCP();
+                SioTCP.Con_TCP = mSio.Open(Adress);
+
+            }
+            if (SioTCP.Con_TCP == true)
+            {
+                // This copies the current subscriber list of Sio's event at this moment. Handlers
+                // added later are not forwarded.
+                mSio.DataReceived += DataReceived;
+            }
+            return SioTCP.Con_TCP;
+        }
+        public bool Send(byte[] byData)
+        {
+            bool state = mSio.Send(byData);
+
+            // Any failed send closes the transport.
+            if (!state)
+            {
+                Close();
+            }
+
+            return state;
+        }
+        public bool Send(string strData)
+        {
+            // Sends raw UTF-16 code units, 2 bytes per char in little-endian order, not ASCII.
+            byte[] data = new byte[(strData.Length * sizeof(char))];
+            Buffer.BlockCopy(strData.ToCharArray(), 0, data, 0, data.Length);
+            return Send(data);
+        }
+
+        public void Close()
+        {
+            // Throws if no transport was ever opened.
+            if (mSio.IsOpened())
+            {
+                mSio.Close();
+                mSio.DataReceived -= DataReceived;
+            }
+        }
+        public void Flush()
+        {
+            mSio.Flush();
+        }
+
+        public void Dispose()
+        {
+            if (mSio != null)
+            {
+                mSio.Dispose();
+            }
+            Close();
+            GC.SuppressFinalize(this);
+        }
+    }
+}
