@@ -228,8 +228,6 @@ namespace BelveTia
                 {
                     RxCheckTimer.Stop();
 
-                    m_bRcpReceivedPacket = true;
-
 
                     Tools oRxRsp = new Tools(m_oByteRxPkt.GetByteArray(0, payloadLen + 8));
 
@@ -260,6 +258,9 @@ namespace BelveTia
                             m_bRcpReceivedVersion = ConvertAscII2String(aa);
                         }
                     }
+                    // Set only now, so that SendBytePktNoMsg sees the CRC flag and the version of
+                    // this frame.
+                    m_bRcpReceivedPacket = true;
                     // ParseRxData always returns true, so this branch is never taken.
                     if (Instance.ParseRxData(oRxRsp) == false)
                     {
@@ -320,9 +321,9 @@ namespace BelveTia
             byte[] dd = bb.GetByteArray();
             if (this.RxRspParsed != null)
             {
-                // BeginInvoke runs the handler on a pool thread, so frames may reach listeners out
-                // of order. It also needs exactly one subscriber, or it throws.
-                RxRspParsed.BeginInvoke(this, new byteEventArg(dd), null, null);
+                // Task.Run runs the handlers on a pool thread, so frames may reach listeners out
+                // of order, and a handler that throws does not stop the next frame.
+                System.Threading.Tasks.Task.Run(() => RxRspParsed?.Invoke(this, new byteEventArg(dd)));
             }
         }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Net.Sockets;   // UdpClient
 using System.Net;           // IPEndPoint
-using AsReader;//RFID
+using static BelveTia.VelviVel;//RFID
 
 namespace BelveTia
 {
