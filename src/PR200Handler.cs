@@ -103,8 +103,9 @@ namespace BelveTia
                     getreadtime = Word(payload, 0);
                     getideltime = Word(payload, 2);
                     getsensetime = Word(payload, 4);
-                    // Tenths on the wire, whole units here; SetIdelTime scales it back.
-                    getrflevel = Word(payload, 6) / 10u;
+                    // Signed tenths of dBm on the wire, whole units here; SetIdelTime scales it
+                    // back, and a negative level comes back as the same ushort.
+                    getrflevel = (uint)((short)Word(payload, 6) / 10);
                     getfh = Word(payload, 8);
                     getlbt = Word(payload, 10);
                     getcw = Word(payload, 12);
