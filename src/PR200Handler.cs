@@ -23,6 +23,7 @@ namespace BelveTia
         public static uint getan1_time, getan2_time, getan3_time, getan4_time;
         public static uint getan5_time, getan6_time, getan7_time, getan8_time;
         public static uint getreadtime, getideltime, getsensetime, getrflevel, getfh, getlbt, getcw;
+        public static uint getmodulation;
 
         public static VelviVel.CallBackReadTagData callbackreadtagdata;
         public static VelviVel.CallBackErrorCode callbackerrorcode;
@@ -109,6 +110,11 @@ namespace BelveTia
                     getfh = Word(payload, 8);
                     getlbt = Word(payload, 10);
                     getcw = Word(payload, 12);
+                    break;
+                case PR200RcpConstHandler.RCP_CMD_GET_MODULATION:
+                    // The bytes SetModulation sent: byte 3 the encoding (FM0, M2, M4, M8), bytes 1-2
+                    // the link frequency in kHz; ModulationMode lists six rates per encoding.
+                    getmodulation = payload.GetAt(3) * 6u + (uint)Array.IndexOf(new ushort[] { 40, 80, 160, 250, 320, 640 }, Word(payload, 1));
                     break;
                 case PR200RcpConstHandler.RCP_CMD_READ_C_DT:
                     VelviVel.InventoryResult result = new VelviVel.InventoryResult();

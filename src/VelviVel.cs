@@ -21,9 +21,9 @@ namespace BelveTia
 
         public uint ConnectWithVCP(string comPort)
         {
-            // Accepts port names such as "COM3"; Substring(4) throws if the name is shorter than
-            // four characters.
-            if ((comPort.Contains("COM") == false) && (astool.IsNumberic(comPort.Substring(4)) == false))
+            // Accepts port names such as "COM3"; a name shorter than four characters and without
+            // "COM" returns 1.
+            if ((comPort.Contains("COM") == false) && ((comPort.Length < 4) || (astool.IsNumberic(comPort.Substring(4)) == false)))
             {
                 return 1;
             }
@@ -1319,6 +1319,9 @@ namespace BelveTia
             {
                 return 1;
             }
+            Thread.Sleep(50);
+
+            modulationMode = (Types.ModulationMode)PR200Handler.getmodulation;
 
             return 0;
         }

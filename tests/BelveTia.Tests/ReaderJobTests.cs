@@ -67,6 +67,7 @@ namespace BelveTia.Tests
             try
             {
                 Wait.Until(() => File.Exists(port));
+                Assert.Equal(1u, reader.ConnectWithVCP(""));
                 Assert.Equal(0u, reader.ConnectWithVCP(port));
                 var region = Types.RegionType.REGION_US;
                 Assert.Equal(0u, reader.SetRegion(Types.RegionType.REGION_JAPAN));
@@ -226,12 +227,15 @@ namespace BelveTia.Tests
         }
 
         [Fact]
-        public void ModulationIsSetAndAnswered()
+        public void ModulationIsSetAndGivenBack()
         {
             var mode = Types.ModulationMode.FM0_40kHz;
-            Assert.Equal(0u, reader.SetModulation(Types.ModulationMode.M4_320kHz));
-            Assert.Equal(0u, reader.GetModulation(ref mode));
-            Wait.Until(() => successes.Contains(0x33u) && successes.Contains(0x32u));
+            foreach (var set in new[] { Types.ModulationMode.M4_320kHz, Types.ModulationMode.FM0_640kHz })
+            {
+                Assert.Equal(0u, reader.SetModulation(set));
+                Assert.Equal(0u, reader.GetModulation(ref mode));
+                Assert.Equal(set, mode);
+            }
         }
 
         [Fact]
