@@ -215,7 +215,7 @@ namespace BelveTia
 
             // The smallest frame is 8 bytes: preamble, msg, cmd, 2 length bytes, end mark, 2 CRC
             // bytes. Example: payloadLen 3 means 11 bytes, with the end mark at offset 8.
-            while (m_oByteRxPkt.Length > 8)
+            while (m_oByteRxPkt.Length >= 8)
             {
                 // The length is big-endian in bytes 3..4.
                 int payloadLen = (m_oByteRxPkt.GetAt(3) << 8) + m_oByteRxPkt.GetAt(4);

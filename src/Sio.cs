@@ -45,30 +45,34 @@ namespace BelveTia
                 return true;
             }
 
+            bool opened;
             if (SioTCP.Con_TCP == false)
             {
                 //连接COM口
 
                 if (mSio != null) mSio.Dispose();
                 mSio = new SioVCP();
-                // Con_TCP is overwritten with the open result, so after a successful serial open,
-                // the next Open takes the TCP branch.
-                SioTCP.Con_TCP = mSio.Open(Adress);
+                // Con_TCP stays false, so a serial port closed later is opened again as serial.
+                opened = mSio.Open(Adress);
             }
             else
             {
                 //连接TCP
                 mSio = new SioTCP();
-                SioTCP.Con_TCP = mSio.Open(Adress);
+                opened = SioTCP.Con_TCP = mSio.Open(Adress);
 
             }
-            if (SioTCP.Con_TCP == true)
+            if (opened == true)
             {
-                // This copies the current subscriber list of Sio's event at this moment. Handlers
-                // added later are not forwarded.
-                mSio.DataReceived += DataReceived;
+                // Each chunk goes to whoever subscribes to Sio's event when it arrives.
+                mSio.DataReceived += TransportDataReceived;
             }
-            return SioTCP.Con_TCP;
+            return opened;
+        }
+
+        private void TransportDataReceived(object sender, byteEventArg e)
+        {
+            if (DataReceived != null) DataReceived(sender, e);
         }
         public bool Send(byte[] byData)
         {
@@ -92,11 +96,10 @@ namespace BelveTia
 
         public void Close()
         {
-            // Throws if no transport was ever opened.
-            if (mSio.IsOpened())
+            if ((mSio != null) && mSio.IsOpened())
             {
                 mSio.Close();
-                mSio.DataReceived -= DataReceived;
+                mSio.DataReceived -= TransportDataReceived;
             }
         }
         public void Flush()

@@ -29,11 +29,10 @@ namespace BelveTia
         {
             if (bConnected == true) return true;
             
-            // A missing ":port" throws IndexOutOfRangeException, and a non-numeric port throws
-            // FormatException.
+            // A missing ":port" or a port that is not a number returns false.
             string[] ss = adress.Split(':');
+            if ((ss.Length < 2) || (int.TryParse(ss[1], out Tcp_Port) == false)) return false;
             Tcp_Address = ss[0];
-            Tcp_Port = int.Parse(ss[1]);
             Console.WriteLine(Tcp_Address + " " + Tcp_Port);
 
             lock (Tcp_LockObject)
@@ -55,7 +54,7 @@ namespace BelveTia
                 {
                     try
                     {
-                        Tcp_NetworkStream.Close();
+                        if (Tcp_NetworkStream != null) Tcp_NetworkStream.Close();
                         Tcp_Client.Close();
                     }
                     catch { }
@@ -117,6 +116,8 @@ namespace BelveTia
 
         public void Dispose()
         {
+            if (Tcp_NetworkStream != null) Tcp_NetworkStream.Close();
+            if (Tcp_Client != null) Tcp_Client.Close();
         }
 
         /*
@@ -125,8 +126,16 @@ namespace BelveTia
     public bool Tcp_Searching()
     {
         Ping ping = new Ping();
-            if (ping.Send(Tcp_Address).Status == IPStatus.Success)
+            try
             {
+                if (ping.Send(Tcp_Address).Status == IPStatus.Success)
+                {
+                    return true;
+                }
+            }
+            catch (PingException)
+            {
+                // The ping could not be made (an unknown host name, or no ping here): Connect decides.
                 return true;
             }
             return false;
@@ -145,6 +154,14 @@ namespace BelveTia
                 try
                 {
                     receiveCount = (UInt16)(Tcp_NetworkStream.Read(byData, 0, 256));
+                    if (receiveCount == 0)
+                    {
+                        // The reader closed the connection. The fields stay, so a Close on another
+                        // thread at the same time finds them.
+                        bConnected = false;
+                        Dispose();
+                        break;
+                    }
                     byte[] bbb = new byte[receiveCount];
                     System.Array.Copy(byData, bbb, receiveCount);
                     DataReceived(this, new byteEventArg(bbb));

@@ -51,6 +51,7 @@ namespace BelveTia
             tl.Append(Tools.ArgStringHexToByte(device.macAddress));
             tl.Append("\r\n");
             tl.Append("PW");
+            tl.Append(device.password);
             tl.Append("\r\n");
             if (device.dhcp == "0")
             {
@@ -96,7 +97,7 @@ namespace BelveTia
                 try
                 {
                     rcvBytes = udpClient.Receive(ref endPoint);
-                    if(rcvBytes[2] != 0xff && rcvBytes[3] != 0xff && rcvBytes[4] != 0xff && rcvBytes[5] != 0xff && rcvBytes[6] != 0xff && rcvBytes[7] != 0xff)
+                    if(rcvBytes[2] != 0xff || rcvBytes[3] != 0xff || rcvBytes[4] != 0xff || rcvBytes[5] != 0xff || rcvBytes[6] != 0xff || rcvBytes[7] != 0xff)
                     {
                         tl.Clear();
                         tl.Append(rcvBytes[2]);
@@ -185,7 +186,7 @@ namespace BelveTia
                 try
                 {
                     rcvBytes = udpClient.Receive(ref endPoint);
-                    if (rcvBytes[2] != 0xff && rcvBytes[3] != 0xff && rcvBytes[4] != 0xff && rcvBytes[5] != 0xff && rcvBytes[6] != 0xff && rcvBytes[7] != 0xff)
+                    if (rcvBytes[2] != 0xff || rcvBytes[3] != 0xff || rcvBytes[4] != 0xff || rcvBytes[5] != 0xff || rcvBytes[6] != 0xff || rcvBytes[7] != 0xff)
                     {
                         tl.Clear();
                         tl.Append(rcvBytes[2]);
@@ -202,7 +203,7 @@ namespace BelveTia
                             tl.Append(rcvBytes[i]);
                         }
                         string[] recArray = Encoding.ASCII.GetString(tl.GetByteArray()).Replace("\r", "").Split('\n');
-                        Console.WriteLine("From " + tempendpoint.Address.ToString() + ":" + tempendpoint.Port.ToString());
+                        Console.WriteLine("From " + endPoint.Address.ToString() + ":" + endPoint.Port.ToString());
 
                         //Store  each value
                         for (int i = 0; i < recArray.Length; i++)
@@ -309,7 +310,7 @@ namespace BelveTia
                 try
                 {
                     rcvBytes = udpClient.Receive(ref endPoint);
-                    if (rcvBytes[2] != 0xff && rcvBytes[3] != 0xff && rcvBytes[4] != 0xff && rcvBytes[5] != 0xff && rcvBytes[6] != 0xff && rcvBytes[7] != 0xff)
+                    if (rcvBytes[2] != 0xff || rcvBytes[3] != 0xff || rcvBytes[4] != 0xff || rcvBytes[5] != 0xff || rcvBytes[6] != 0xff || rcvBytes[7] != 0xff)
                     {
                         tl.Clear();
                         tl.Append(rcvBytes[2]);

@@ -44,7 +44,7 @@ namespace BelveTia
             IPAddress tmp_ip;
             string[] strIpPort = ipPort.Split(':');
 
-            if ((IPAddress.TryParse(strIpPort[0], out tmp_ip) == false) && (astool.IsNumberic(strIpPort[1]) == false))
+            if ((IPAddress.TryParse(strIpPort[0], out tmp_ip) == false) || (astool.IsNumberic(strIpPort[1]) == false))
             {
                 return 1;
             }
@@ -95,8 +95,8 @@ namespace BelveTia
 
         /// <summary>
         /// The reply comes back asynchronously through the callbacks; a return of 0 only means the
-        /// request was built and handed to the transport. epcData picks the target tag and must
-        /// hold 2 to 65 bytes, and lengthWord may be at most 32 words.
+        /// reader answered the request. epcData picks the target tag and must hold 2 to 65 bytes,
+        /// and lengthWord may be at most 32 words.
         /// </summary>
         public uint ReadMemory(Types.MemBankType memBank, UInt32 startAddressWord, UInt32 lengthWord, UInt32 accessPassword, byte[] epcData)
         {
@@ -154,7 +154,10 @@ namespace BelveTia
                 PR200Handler.ReadTagMemEpc += epcData[i].ToString("X02");
             }
 
-            PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x29, PR200Tools.GetByteArray()));
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x29, PR200Tools.GetByteArray())) == false)
+            {
+                return 1;
+            }
 
             return 0;
         }
@@ -224,11 +227,11 @@ namespace BelveTia
 
         /// <summary>
         /// Sends a Select filter (command 0x0C) that limits which tags later operations reach.
-        /// selectMask must be 1 to 33 bytes.
+        /// selectMask must be 1 to 31 bytes: the mask length goes to the reader in bits, in one byte.
         /// </summary>
         public uint SetSelectMask(Types.MemBankType memBank, Types.TargetType target, Types.ActionType action, UInt32 startAddressWord, byte[] selectMask)
         {
-            if ((startAddressWord < 0) || (selectMask.Length == 0) || (selectMask.Length / 2 > 16))
+            if ((startAddressWord < 0) || (selectMask.Length == 0) || (selectMask.Length / 2 > 15))
             {
                 return 1;
             }
@@ -239,12 +242,12 @@ namespace BelveTia
             // bank into the low bits. For example, target 1, action 2 and bank 1 give 32 + 16 + 1
             // = 49.
             selMask[0] = (byte)(((UInt32)target << 5) + ((UInt32)action << 3) + ((UInt32)memBank));
-            selMask[1] = (byte)(0); selMask[2] = (byte)(0); selMask[3] = (byte)(0);
-            // Word addresses become bit pointers (×16), and only the low 8 bits survive the byte
-            // cast. Word 2 gives 32; word 16 gives 256, which becomes 0.
+            // Word addresses become bit pointers (×16), big-endian in bytes 1-4. Word 2 gives 32;
+            // word 16 gives 256, that is 00 00 01 00.
+            selMask[1] = (byte)((startAddressWord * 16) >> 24); selMask[2] = (byte)((startAddressWord * 16) >> 16); selMask[3] = (byte)((startAddressWord * 16) >> 8);
             selMask[4] = (byte)(startAddressWord * 16);
-            // Mask length is also in bits: 4 bytes = 2 words = 32 bits. The full 16-word maximum
-            // gives 256, which becomes 0 in one byte.
+            // Mask length is also in bits: 4 bytes = 2 words = 32 bits. The 15-word maximum gives
+            // 240.
             selMask[5] = (byte)(uMaskWordLen * 16);
             selMask[6] = (byte)(0);
             PR200Tools.Append(selMask);

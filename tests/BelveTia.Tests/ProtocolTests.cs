@@ -69,6 +69,29 @@ namespace BelveTia.Tests
             Thread.Sleep(100);
             stream.Write(reply, 4, reply.Length - 4);
             Assert.Equal(Types.RegionType.REGION_JAPAN, region.Result);
+
+            // A reply with no payload is a whole frame of 8 bytes.
+            var set = Task.Run(() => reader.SetRegion(Types.RegionType.REGION_US));
+            ReadRequest();
+            stream.Write(Frame(1, 0x07));
+            Assert.True(set.Wait(1000));
+            Assert.Equal(0u, set.Result);
+        }
+
+        [Fact]
+        public void ChunksReachLateSubscribersAndAConnectionTheReaderClosesIsOpenedAgain()
+        {
+            var chunks = new ConcurrentQueue<byte[]>();
+            EventHandler<byteEventArg> late = (sender, e) => chunks.Enqueue(e.Data);
+            Sio.Instance.DataReceived += late;
+            stream.Write(Frame(1, 0x07, 0));
+            Wait.Until(() => !chunks.IsEmpty);
+            Sio.Instance.DataReceived -= late;
+
+            stream.Close();
+            Wait.Until(() => !PR200RcpProtocolHandler.Instance.IsOpened());
+            Assert.Equal(0u, reader.ConnectWithTCP("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString()));
+            Assert.True(listener.Pending());
         }
 
         [Fact]

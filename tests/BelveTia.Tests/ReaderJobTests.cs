@@ -55,6 +55,8 @@ namespace BelveTia.Tests
             reader.DisConnect();
 
             Assert.Equal(1u, reader.ConnectWithTCP("127.0.0.1", StandIn.FreePort().ToString()));
+            Assert.Equal(1u, reader.ConnectWithTCP("127.0.0.1", "+" + standIn.Port));
+            Assert.Equal(1u, reader.ConnectWithTCP("127.0.0.300", standIn.Port.ToString()));
         }
 
         [Fact]
@@ -73,6 +75,17 @@ namespace BelveTia.Tests
                 Assert.Equal(0u, reader.SetRegion(Types.RegionType.REGION_JAPAN));
                 Assert.Equal(0u, reader.GetRegion(ref region));
                 Assert.Equal(Types.RegionType.REGION_JAPAN, region);
+
+                // The reader goes away during a read and comes back on the same port.
+                socat.Kill();
+                socat.WaitForExit();
+                File.Delete(port);
+                Assert.Equal(1u, reader.ReadMemory(Types.MemBankType.TID, 0, 1, 0, Convert.FromHexString(Epc1)));
+                using var again = StandIn.Start("socat", $"pty,link={port},raw,echo=0 tcp:127.0.0.1:{standIn.Port}");
+                Wait.Until(() => File.Exists(port));
+                Assert.Equal(0u, reader.ConnectWithVCP(port));
+                Assert.Equal(0u, reader.GetRegion(ref region));
+                again.Kill();
             }
             finally
             {
@@ -97,6 +110,12 @@ namespace BelveTia.Tests
             Assert.Equal(0u, reader.SetSelectMask(Types.MemBankType.EPC, Types.TargetType.SL, Types.ActionType.A0, 2, Convert.FromHexString(Epc2)));
             Assert.Equal(new[] { Epc2 }, Inventory());
             Assert.Equal(new[] { Epc1, Epc2 }, Inventory());
+
+            // Word 16 is bit 256; 16 words (256 bits) do not fit the mask's one length byte.
+            Assert.Equal(0u, reader.WriteMemory(Types.MemBankType.USER, 16, 0, new byte[] { 0xAB, 0xCD }, Convert.FromHexString(Epc1)));
+            Assert.Equal(0u, reader.SetSelectMask(Types.MemBankType.USER, Types.TargetType.SL, Types.ActionType.A0, 16, new byte[] { 0xAB, 0xCD }));
+            Assert.Equal(new[] { Epc1 }, Inventory());
+            Assert.Equal(1u, reader.SetSelectMask(Types.MemBankType.USER, Types.TargetType.SL, Types.ActionType.A0, 0, new byte[32]));
         }
 
         [Fact]
