@@ -76,7 +76,7 @@ namespace BelveTia
         }
         public bool Send(byte[] byData)
         {
-            bool state = mSio.Send(byData);
+            bool state = (mSio != null) && mSio.Send(byData);
 
             // Any failed send closes the transport.
             if (!state)
