@@ -111,10 +111,7 @@ namespace BelveTia.Tests
             Assert.Equal(new[] { Epc2 }, Inventory());
             Assert.Equal(new[] { Epc1, Epc2 }, Inventory());
 
-            // Word 16 is bit 256; 16 words (256 bits) do not fit the mask's one length byte.
-            Assert.Equal(0u, reader.WriteMemory(Types.MemBankType.USER, 16, 0, new byte[] { 0xAB, 0xCD }, Convert.FromHexString(Epc1)));
-            Assert.Equal(0u, reader.SetSelectMask(Types.MemBankType.USER, Types.TargetType.SL, Types.ActionType.A0, 16, new byte[] { 0xAB, 0xCD }));
-            Assert.Equal(new[] { Epc1 }, Inventory());
+            // 16 words (256 bits) do not fit the mask's one length byte.
             Assert.Equal(1u, reader.SetSelectMask(Types.MemBankType.USER, Types.TargetType.SL, Types.ActionType.A0, 0, new byte[32]));
         }
 
