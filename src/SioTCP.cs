@@ -54,8 +54,7 @@ namespace BelveTia
                 {
                     try
                     {
-                        if (Tcp_NetworkStream != null) Tcp_NetworkStream.Close();
-                        Tcp_Client.Close();
+                        Dispose();
                     }
                     catch { }
                     Console.WriteLine("Error: TcpPortOpen() - " + ex.ToString());

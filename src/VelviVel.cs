@@ -244,8 +244,9 @@ namespace BelveTia
             selMask[0] = (byte)(((UInt32)target << 5) + ((UInt32)action << 3) + ((UInt32)memBank));
             // Word addresses become bit pointers (×16), big-endian in bytes 1-4. Word 2 gives 32;
             // word 16 gives 256, that is 00 00 01 00.
-            selMask[1] = (byte)((startAddressWord * 16) >> 24); selMask[2] = (byte)((startAddressWord * 16) >> 16); selMask[3] = (byte)((startAddressWord * 16) >> 8);
-            selMask[4] = (byte)(startAddressWord * 16);
+            UInt32 bitPointer = startAddressWord * 16;
+            selMask[1] = (byte)(bitPointer >> 24); selMask[2] = (byte)(bitPointer >> 16); selMask[3] = (byte)(bitPointer >> 8);
+            selMask[4] = (byte)(bitPointer);
             // Mask length is also in bits: 4 bytes = 2 words = 32 bits. The 15-word maximum gives
             // 240.
             selMask[5] = (byte)(uMaskWordLen * 16);
