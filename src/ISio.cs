@@ -12,7 +12,7 @@ namespace BelveTia
         event EventHandler<byteEventArg> DataReceived;
 
         bool IsOpened();
-        bool Open(string adress);
+        bool Open(string address);
         bool Send(byte[] byData);
         void Close();
         void Flush();

@@ -18,7 +18,7 @@ namespace BelveTia
         public bool m_bRcpReceivedPacket = false;
         public bool m_bRcpReceivedPacketCrcError = false;
         public bool m_bRcpReceivedUpdateFirmwareCrcError = false;
-        public string m_bRcpReceivedVersion = string.Empty;
+        public string m_strRcpReceivedVersion = string.Empty;
 
         byte[] dump_data = new byte[16];
 
@@ -55,9 +55,9 @@ namespace BelveTia
                 return m_oInstance;
             }
         }
-        public bool Open(string Adress)
+        public bool Open(string address)
         {
-            return Sio.Instance.Open(Adress);
+            return Sio.Instance.Open(address);
         }
 
         /// <summary>
@@ -250,12 +250,12 @@ namespace BelveTia
                         int SWlen = oRxRsp.GetByteArray()[4];
                         if (SWlen > 0x14)
                         {
-                            byte[] aa = new byte[SWlen];
+                            byte[] versionBytes = new byte[SWlen];
                             for (int i = 0; i < (SWlen); i++)
                             {
-                                aa[i] = oRxRsp.GetByteArray()[5 + i];
+                                versionBytes[i] = oRxRsp.GetByteArray()[5 + i];
                             }
-                            m_bRcpReceivedVersion = ConvertAscII2String(aa);
+                            m_strRcpReceivedVersion = ConvertAscII2String(versionBytes);
                         }
                     }
                     // Set only now, so that SendBytePktNoMsg sees the CRC flag and the version of
@@ -295,9 +295,9 @@ namespace BelveTia
 
 
 
-        public bool ParseRxData(Tools bb)
+        public bool ParseRxData(Tools packet)
         {
-            switch (bb.GetAt(1))
+            switch (packet.GetAt(1))
             {
                 case PR200RcpConstHandler.RCP_MSG_CMD:
                     break;
@@ -305,7 +305,7 @@ namespace BelveTia
                 case PR200RcpConstHandler.RCP_MSG_NOTI:
                 case PR200RcpConstHandler.RCP_MSG_TEST:
                 case PR200RcpConstHandler.RCP_MSG_CAP:
-                    ParseMsgRspType(bb);
+                    ParseMsgRspType(packet);
                     break;
                 default:
                     break;
@@ -316,14 +316,14 @@ namespace BelveTia
 
 
 
-        public void ParseMsgRspType(Tools bb)
+        public void ParseMsgRspType(Tools packet)
         {
-            byte[] dd = bb.GetByteArray();
+            byte[] frame = packet.GetByteArray();
             if (this.RxRspParsed != null)
             {
                 // Task.Run runs the handlers on a pool thread, so frames may reach listeners out
                 // of order, and a handler that throws does not stop the next frame.
-                System.Threading.Tasks.Task.Run(() => RxRspParsed?.Invoke(this, new byteEventArg(dd)));
+                System.Threading.Tasks.Task.Run(() => RxRspParsed?.Invoke(this, new byteEventArg(frame)));
             }
         }
 

@@ -37,7 +37,7 @@ namespace BelveTia
             }
         }
 
-        public bool Open(string Adress)
+        public bool Open(string address)
         {
             // An already open transport is reused, whatever address is passed.
             if ((mSio != null) && mSio.IsOpened())
@@ -53,13 +53,13 @@ namespace BelveTia
                 if (mSio != null) mSio.Dispose();
                 mSio = new SioVCP();
                 // Con_TCP stays false, so a serial port closed later is opened again as serial.
-                opened = mSio.Open(Adress);
+                opened = mSio.Open(address);
             }
             else
             {
                 //连接TCP
                 mSio = new SioTCP();
-                opened = SioTCP.Con_TCP = mSio.Open(Adress);
+                opened = SioTCP.Con_TCP = mSio.Open(address);
 
             }
             if (opened == true)

@@ -18,21 +18,21 @@ namespace BelveTia
         private int Tcp_Port = 5000;
         public bool bConnected = false;
         public static bool Con_TCP = false;
-        private Thread m_threadInventory;
+        private Thread m_threadReceive;
         public event EventHandler<byteEventArg> DataReceived;
 
         public bool IsOpened()
         {
             return bConnected;
         }
-        public bool Open(string adress)
+        public bool Open(string address)
         {
             if (bConnected == true) return true;
             
             // A missing ":port" or a port that is not a number returns false.
-            string[] ss = adress.Split(':');
-            if ((ss.Length < 2) || (int.TryParse(ss[1], out Tcp_Port) == false)) return false;
-            Tcp_Address = ss[0];
+            string[] hostAndPort = address.Split(':');
+            if ((hostAndPort.Length < 2) || (int.TryParse(hostAndPort[1], out Tcp_Port) == false)) return false;
+            Tcp_Address = hostAndPort[0];
             Console.WriteLine(Tcp_Address + " " + Tcp_Port);
 
             lock (Tcp_LockObject)
@@ -72,11 +72,11 @@ namespace BelveTia
             }
             // A Thread object cannot be started twice. This only works because Close sets the
             // field to null.
-            if (m_threadInventory == null)
+            if (m_threadReceive == null)
         {
-                m_threadInventory = new Thread(new ThreadStart(Thread_TCP_Reveive));
+                m_threadReceive = new Thread(new ThreadStart(Thread_TCP_Receive));
             }
-            m_threadInventory.Start();
+            m_threadReceive.Start();
             return true;
         }
 
@@ -98,7 +98,7 @@ namespace BelveTia
             Tcp_Client.Close();
             Tcp_NetworkStream = null;
             Tcp_Client = null;
-            m_threadInventory = null; // 关闭后台任务
+            m_threadReceive = null; // 关闭后台任务
             bConnected = false;
         }
 
@@ -143,7 +143,7 @@ namespace BelveTia
         /*
          * 持续接受数据线程
          */
-        public void Thread_TCP_Reveive()
+        public void Thread_TCP_Receive()
         {
             UInt16 receiveCount = 0;
             while (bConnected)
@@ -161,9 +161,9 @@ namespace BelveTia
                         Dispose();
                         break;
                     }
-                    byte[] bbb = new byte[receiveCount];
-                    System.Array.Copy(byData, bbb, receiveCount);
-                    DataReceived(this, new byteEventArg(bbb));
+                    byte[] received = new byte[receiveCount];
+                    System.Array.Copy(byData, received, receiveCount);
+                    DataReceived(this, new byteEventArg(received));
                 }
                 catch
                 {

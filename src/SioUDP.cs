@@ -25,7 +25,7 @@ namespace BelveTia
         }
 
         //Send boardcast send
-        public void Send(byte[] ba)
+        public void Send(byte[] data)
         {
             try
             {
@@ -34,7 +34,7 @@ namespace BelveTia
 
                 udpClient.Client.SendTimeout = this.TIMEOUT;
                 //sending
-                udpClient.Send(ba, ba.Length, tempendpoint);
+                udpClient.Send(data, data.Length, tempendpoint);
             }
             catch (Exception e)
             {
@@ -195,7 +195,7 @@ namespace BelveTia
                         tl.Append(rcvBytes[5]);
                         tl.Append(rcvBytes[6]);
                         tl.Append(rcvBytes[7]);
-                        RemoteDevice temp = new RemoteDevice(tl.ToString());
+                        RemoteDevice device = new RemoteDevice(tl.ToString());
 
                         tl.Clear();
                         for (int i = 10; i < rcvBytes.Length; i++)
@@ -213,19 +213,19 @@ namespace BelveTia
                             {
                                 switch (recArray[i].Substring(0, 2))
                                 {
-                                    case "PW": temp.password = recArray[i].Replace("PW", ""); break;
-                                    case "VR": temp.version = recArray[i].Replace("VR", ""); break;
-                                    case "ST": temp.status = recArray[i].Replace("ST", ""); break;
-                                    case "IM": temp.dhcp = recArray[i].Replace("IM", ""); break;
-                                    case "LI": temp.ipAddress = recArray[i].Replace("LI", ""); break;
-                                    case "SM": temp.subnetMask = recArray[i].Replace("SM", ""); break;
-                                    case "GW": temp.gateWay = recArray[i].Replace("GW", ""); break;
-                                    case "DS": temp.dns = recArray[i].Replace("DS", ""); break;
+                                    case "PW": device.password = recArray[i].Replace("PW", ""); break;
+                                    case "VR": device.version = recArray[i].Replace("VR", ""); break;
+                                    case "ST": device.status = recArray[i].Replace("ST", ""); break;
+                                    case "IM": device.dhcp = recArray[i].Replace("IM", ""); break;
+                                    case "LI": device.ipAddress = recArray[i].Replace("LI", ""); break;
+                                    case "SM": device.subnetMask = recArray[i].Replace("SM", ""); break;
+                                    case "GW": device.gateWay = recArray[i].Replace("GW", ""); break;
+                                    case "DS": device.dns = recArray[i].Replace("DS", ""); break;
                                     default: break;
                                 }
                             }
                         }
-                        remoteDevices.Add(temp);
+                        remoteDevices.Add(device);
                     }
                 }
                 catch (Exception e)
@@ -242,24 +242,24 @@ namespace BelveTia
         public string[] Getinformation()
         {
             remoteDeviceList = SearchRemoteMac();
-            string[] temp = new string[9] {"", "", "", "", "", "", "", "", "" };
+            string[] information = new string[9] {"", "", "", "", "", "", "", "", "" };
             if(remoteDeviceList != null)
             {
                 for (int i = 0; i < remoteDeviceList.Length; i++)
                 {
-                    temp[0] = remoteDeviceList[i].macAddress;
-                    temp[1] = remoteDeviceList[i].version;
-                    temp[2] = remoteDeviceList[i].status;
-                    temp[3] = remoteDeviceList[i].ipAddress;
-                    temp[4] = remoteDeviceList[i].gateWay;
-                    temp[5] = remoteDeviceList[i].subnetMask;
-                    temp[6] = remoteDeviceList[i].dns;
-                    temp[7] = remoteDeviceList[i].dhcp;
-                    temp[8] = remoteDeviceList[i].password;
+                    information[0] = remoteDeviceList[i].macAddress;
+                    information[1] = remoteDeviceList[i].version;
+                    information[2] = remoteDeviceList[i].status;
+                    information[3] = remoteDeviceList[i].ipAddress;
+                    information[4] = remoteDeviceList[i].gateWay;
+                    information[5] = remoteDeviceList[i].subnetMask;
+                    information[6] = remoteDeviceList[i].dns;
+                    information[7] = remoteDeviceList[i].dhcp;
+                    information[8] = remoteDeviceList[i].password;
                 }
             }
 
-            return temp;
+            return information;
 
         }
 
@@ -267,16 +267,16 @@ namespace BelveTia
         public List<string> GetDeviceIPList()
         {
             remoteDeviceList = SearchRemoteMac();
-            List<string> temp = new List<string>();
+            List<string> ipList = new List<string>();
             if (remoteDeviceList != null)
             {
                 for (int i = 0; i < remoteDeviceList.Length; i++)
                 {
-                    temp.Add(remoteDeviceList[i].ipAddress);
+                    ipList.Add(remoteDeviceList[i].ipAddress);
                 }
             }
 
-            return temp;
+            return ipList;
 
         }
 

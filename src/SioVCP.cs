@@ -17,11 +17,11 @@ namespace BelveTia
             return (m_oSerialPort != null) && m_oSerialPort.IsOpen;
         }
 
-        public bool Open(string adress)
+        public bool Open(string address)
         {
             if (IsOpened()) return true;
 
-            m_oSerialPort = new SerialPort(adress, 115200, Parity.None, 8, StopBits.One);
+            m_oSerialPort = new SerialPort(address, 115200, Parity.None, 8, StopBits.One);
             m_oSerialPort.DataReceived += new SerialDataReceivedEventHandler(SioDataReceived);
             try
             {

@@ -15,7 +15,7 @@ namespace BelveTia
     public class VelviVel
     {
         PR200Handler pr200 = new PR200Handler();
-        Tools astool = new Tools();
+        Tools tools = new Tools();
 
         #region API function
 
@@ -23,7 +23,7 @@ namespace BelveTia
         {
             // Accepts port names such as "COM3"; a name shorter than four characters and without
             // "COM" returns 1.
-            if ((comPort.Contains("COM") == false) && ((comPort.Length < 4) || (astool.IsNumberic(comPort.Substring(4)) == false)))
+            if ((comPort.Contains("COM") == false) && ((comPort.Length < 4) || (tools.IsNumeric(comPort.Substring(4)) == false)))
             {
                 return 1;
             }
@@ -44,7 +44,7 @@ namespace BelveTia
             IPAddress tmp_ip;
             string[] strIpPort = ipPort.Split(':');
 
-            if ((IPAddress.TryParse(strIpPort[0], out tmp_ip) == false) || (astool.IsNumberic(strIpPort[1]) == false))
+            if ((IPAddress.TryParse(strIpPort[0], out tmp_ip) == false) || (tools.IsNumeric(strIpPort[1]) == false))
             {
                 return 1;
             }
@@ -110,7 +110,7 @@ namespace BelveTia
                 return 1;
             }
 
-            ushort EPCByteLenth;
+            ushort EPCByteLength;
             ushort sAddr;
             ushort len;
             UInt32 dwVal;
@@ -118,7 +118,7 @@ namespace BelveTia
             byte membankId;
             string pass = "";
 
-            EPCByteLenth = (ushort)epcData.Length;
+            EPCByteLength = (ushort)epcData.Length;
             sAddr = (ushort)startAddressWord;
             len = (ushort)lengthWord;
             membankId = (byte)memBank;
@@ -137,8 +137,8 @@ namespace BelveTia
             // Payload layout: password (4 bytes), EPC length in bytes (ushort), EPC, memory bank
             // (1 byte), start word (ushort), word count (ushort).
             PR200Tools.Append(data);
-            PR200Tools.Append(EPCByteLenth);
-            if (EPCByteLenth > 0)
+            PR200Tools.Append(EPCByteLength);
+            if (EPCByteLength > 0)
             {
                 PR200Tools.Append(epcData); // EPC
             }
@@ -283,7 +283,7 @@ namespace BelveTia
             Tools PR200Tools = new Tools();
             byte[] pass;
             ushort uEpcByteLen;
-            byte[] ActionUpasswd;
+            byte[] maskAndAction;
 
             string passTmp = "";
             string actionTmp = "";
@@ -419,14 +419,14 @@ namespace BelveTia
             }
 
             pass = Tools.ArgStringHexToByte(passTmp);
-            ActionUpasswd = Tools.ArgStringHexToByte(actionTmp);
+            maskAndAction = Tools.ArgStringHexToByte(actionTmp);
 
             // Payload layout: access password (4 bytes), EPC length (ushort), EPC, then the 3-byte
             // mask/action field.
             PR200Tools.Append(pass);
             PR200Tools.Append(uEpcByteLen);
             PR200Tools.Append(epcData);
-            PR200Tools.Append(ActionUpasswd);
+            PR200Tools.Append(maskAndAction);
 
             if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x82, PR200Tools.GetByteArray())) == false)
             {
@@ -689,7 +689,7 @@ namespace BelveTia
             GetRegion(ref region);
 
             // Brazil accepts only the channel numbers in this list, not a contiguous range.
-            List<UInt32> newChannelNumber = new List<UInt32>()
+            List<UInt32> brazilChannels = new List<UInt32>()
              { 2, 5, 7, 8, 9, 12, 13, 14, 15, 17, 18, 19, 22, 23, 24, 25, 27, 30,
                31, 32, 34, 36, 38, 39, 40, 42, 43, 45, 60, 61, 63, 68, 70, 71, 72, 74, 77,
                78, 81, 83, 84, 85, 86, 88, 89, 90, 93, 96, 97, 99, 100, 101, 102, 103, 104, 105, 106, 107, 108, 109, 110, 112, 113
@@ -728,7 +728,7 @@ namespace BelveTia
             }
             else if (region == Types.RegionType.REGION_BRAZIL)
             {
-                if (!newChannelNumber.Contains(channel))
+                if (!brazilChannels.Contains(channel))
                 {
                     return 1;
                 }
@@ -1475,7 +1475,7 @@ namespace BelveTia
 
         /// <summary>
         /// Requests the version through the update channel (address 0x0300, data 0x01 0x01) and
-        /// returns whatever the handler holds in m_bRcpReceivedVersion at that moment, with no
+        /// returns whatever the handler holds in m_strRcpReceivedVersion at that moment, with no
         /// wait.
         /// </summary>
         public string GetFWVersion()
@@ -1491,7 +1491,7 @@ namespace BelveTia
 
             PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketBytesByUpdate(0x00, address, txData));
 
-            return PR200RcpProtocolHandler.Instance.m_bRcpReceivedVersion;
+            return PR200RcpProtocolHandler.Instance.m_strRcpReceivedVersion;
         }
     }
 }
