@@ -29,12 +29,11 @@ namespace BelveTia
         {
             try
             {
-                IPEndPoint tempendpoint;
-                tempendpoint = new IPEndPoint(IPAddress.Broadcast, m_port);
+                IPEndPoint broadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, m_port);
 
                 udpClient.Client.SendTimeout = this.TIMEOUT;
                 //sending
-                udpClient.Send(data, data.Length, tempendpoint);
+                udpClient.Send(data, data.Length, broadcastEndPoint);
             }
             catch (Exception e)
             {
@@ -169,8 +168,6 @@ namespace BelveTia
             Send(tl.GetByteArray());
 
 
-            IPEndPoint tempendpoint;
-            tempendpoint = new IPEndPoint(IPAddress.Any, m_port);
             udpClient.Client.ReceiveTimeout = this.TIMEOUT;
 
             //before time 

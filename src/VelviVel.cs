@@ -113,7 +113,6 @@ namespace BelveTia
             ushort EPCByteLength;
             ushort sAddr;
             ushort len;
-            UInt32 dwVal;
             byte[] data;
             byte membankId;
             string pass = "";
@@ -176,7 +175,7 @@ namespace BelveTia
             byte[] pass;
             byte membankId;
             string passTmp = "";
-            ushort uEpcByteLen, sAddr, uWordCount;
+            ushort uEpcByteLen, sAddr;
             ushort uDataWordsLen = (ushort)(writeData.Length / 2);
 
             passTmp = accessPassword.ToString("x");
@@ -192,10 +191,6 @@ namespace BelveTia
             uEpcByteLen = (ushort)epcData.Length;
             sAddr = (ushort)startAddressWord;
             membankId = (byte)memBank;
-            // Doubling and then halving leaves the word count unchanged, e.g. 6 bytes gives 3
-            // words.
-            uWordCount = (ushort)(uDataWordsLen * 2);
-            uWordCount /= 2;
 
             // Payload layout matches ReadMemory, with the data bytes appended after the word
             // count.
@@ -207,7 +202,7 @@ namespace BelveTia
             }
             PR200Tools.Append(membankId);
             PR200Tools.Append(sAddr);
-            PR200Tools.Append(uWordCount);
+            PR200Tools.Append(uDataWordsLen);
             PR200Tools.Append(writeData);
 
             // Same EPC record as in ReadMemory, kept for matching the write reply.
@@ -250,7 +245,7 @@ namespace BelveTia
             // Mask length is also in bits: 4 bytes = 2 words = 32 bits. The 15-word maximum gives
             // 240.
             selMask[5] = (byte)(uMaskWordLen * 16);
-            selMask[6] = (byte)(0);
+            selMask[6] = 0;
             PR200Tools.Append(selMask);
             if (selectMask.Length > 0)
             {
@@ -546,10 +541,8 @@ namespace BelveTia
             }
 
             Tools PR200Tools = new Tools();
-            float dCellValue = 0;
-            dCellValue = (float)Convert.ToDouble(txPower);
             // Sent in tenths, e.g. 25 becomes 250 as a ushort.
-            PR200Tools.Append((ushort)(dCellValue * 10));
+            PR200Tools.Append((ushort)((float)txPower * 10));
 
             if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x16, PR200Tools.GetByteArray())) == false)
             {
@@ -611,22 +604,14 @@ namespace BelveTia
 
             // Eight ushorts in antenna order 1..8, each in tenths, e.g. 20 becomes 200.
             Tools PR200Tools = new Tools();
-            float dCellValue = (float)Convert.ToDouble(txPower_an1);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an2);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an3);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an4);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an5);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an6);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an7);
-            PR200Tools.Append((ushort)(dCellValue * 10));
-            dCellValue = (float)Convert.ToDouble(txPower_an8);
-            PR200Tools.Append((ushort)(dCellValue * 10));
+            PR200Tools.Append((ushort)((float)txPower_an1 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an2 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an3 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an4 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an5 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an6 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an7 * 10));
+            PR200Tools.Append((ushort)((float)txPower_an8 * 10));
 
             if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x19, PR200Tools.GetByteArray())) == false)
             {
@@ -942,8 +927,7 @@ namespace BelveTia
         public void GetDeviceInformation(ref DeviceInformation deviceInformation)
         {
             SioUDP udp = new SioUDP(50001);
-            string[] retStr = new string[7];
-            retStr = udp.Getinformation();
+            string[] retStr = udp.Getinformation();
             deviceInformation.macAddress = retStr[0];
             deviceInformation.version = retStr[1];
             deviceInformation.status = retStr[2];
@@ -988,10 +972,9 @@ namespace BelveTia
           
             SioUDP udp = new SioUDP(50001);
             DeviceInformation deviceInformation;
-            string[] retStr = new string[9];
             // Current settings are read first so that MAC, version, status and password (index 8)
             // go back to the device unchanged with the new addresses.
-            retStr = udp.Getinformation();
+            string[] retStr = udp.Getinformation();
             deviceInformation.macAddress = retStr[0];
             deviceInformation.version = retStr[1];
             deviceInformation.status = retStr[2];
@@ -1025,8 +1008,7 @@ namespace BelveTia
         {
             SioUDP udp = new SioUDP(50001);
             DeviceInformation deviceInformation;
-            string[] retStr = new string[9];
-            retStr = udp.Getinformation();
+            string[] retStr = udp.Getinformation();
             deviceInformation.macAddress = retStr[0];
             deviceInformation.version = retStr[1];
             deviceInformation.status = retStr[2];
@@ -1106,8 +1088,7 @@ namespace BelveTia
             
             SioUDP udp = new SioUDP(50001);
             DeviceInformation deviceInformation;
-            string[] retStr = new string[9];
-            retStr = udp.Getinformation();
+            string[] retStr = udp.Getinformation();
             deviceInformation.macAddress = retStr[0];
             deviceInformation.version = retStr[1];
             deviceInformation.status = retStr[2];
