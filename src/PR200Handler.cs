@@ -177,7 +177,7 @@ namespace BelveTia
             PR200Tools.Append(rc);
             PR200Tools.Append(antennaMask);
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, PR200RcpConstHandler.RCP_CMD_START_AUTO_READ_MULTI, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(PR200RcpConstHandler.RCP_MSG_CMD, PR200RcpConstHandler.RCP_CMD_START_AUTO_READ_MULTI, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -189,7 +189,7 @@ namespace BelveTia
         /// </summary>
         public void SetClearSelectMask()
         {
-            PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, PR200RcpConstHandler.RCP_CMD_SET_C_SEL_PARM, new byte[7]));
+            PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(PR200RcpConstHandler.RCP_MSG_CMD, PR200RcpConstHandler.RCP_CMD_SET_C_SEL_PARM, new byte[7]));
         }
 
         /// <summary>

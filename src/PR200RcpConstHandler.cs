@@ -119,10 +119,10 @@ namespace BelveTia
         public const byte RCP_CMD_GET_GAIN_CTRL = 0x67;
         public const byte RCP_CMD_LOCK_C = 0x82;
         public const byte RCP_CMD_PERMALOCK_C = 0x83;
+        public const byte RCP_CMD_SET_DOWNLOAD = 0xB1;
         /// <summary>
         /// Same value as RCP_CMD_ISP_DUMP below.
         /// </summary>
-        public const byte RCP_CMD_SET_DOWNLOAD = 0xB1;
         public const byte RCP_CMD_SET_DUMP = 0xB3;
         public const byte RCP_CMD_SET_MODEM92_REG = 0x8D;
         public const byte RCP_CMD_GET_MODEM92_REG = 0x8E;

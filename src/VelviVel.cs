@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using static BelveTia.PR200RcpConstHandler;
 
 namespace BelveTia
 {
@@ -78,7 +79,7 @@ namespace BelveTia
         public uint StopInventory()
         {
             // Command 0x37 with no payload stops the running inventory.
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x37, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_STOP_AUTO_READ_EX, null)) == false)
             {
                 return 1;
             }
@@ -153,7 +154,7 @@ namespace BelveTia
                 PR200Handler.ReadTagMemEpc += epcData[i].ToString("X02");
             }
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x29, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_READ_C_DT, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -212,7 +213,7 @@ namespace BelveTia
                 PR200Handler.ReadTagMemEpc += epcData[i].ToString("X02");
             }
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x46, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_WRIT_C_DT, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -252,7 +253,7 @@ namespace BelveTia
                 PR200Tools.Append(selectMask);
             }
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x0C, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_C_SEL_PARM, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -423,7 +424,7 @@ namespace BelveTia
             PR200Tools.Append(epcData);
             PR200Tools.Append(maskAndAction);
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x82, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_LOCK_C, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -467,7 +468,7 @@ namespace BelveTia
             PR200Tools.Append(EPCByteLen);
             PR200Tools.Append(epcData); // EPC
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x65, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_KILL_RECOM_C, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -481,7 +482,7 @@ namespace BelveTia
         /// </summary>
         public uint SetRegion(Types.RegionType region)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x07, new byte[] { (byte)region })) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_REGION, new byte[] { (byte)region })) == false)
             {
                 return 1;
             }
@@ -499,7 +500,7 @@ namespace BelveTia
             // Reset to 0 so a reply that does not arrive in time yields region 0 rather than a
             // value from an earlier call.
             PR200Handler.getregion = 0;
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x06, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_REGION, null)) == false)
             {
                 return 1;
             }
@@ -544,7 +545,7 @@ namespace BelveTia
             // Sent in tenths, e.g. 25 becomes 250 as a ushort.
             PR200Tools.Append((ushort)((float)txPower * 10));
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x16, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_MODULE_TX_PWR, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -554,7 +555,7 @@ namespace BelveTia
 
         public uint GetTxPower(ref UInt32 power)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x15, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_MODULE_TX_PWR, null)) == false)
             {
                 return 1;
             }
@@ -613,7 +614,7 @@ namespace BelveTia
             PR200Tools.Append((ushort)((float)txPower_an7 * 10));
             PR200Tools.Append((ushort)((float)txPower_an8 * 10));
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x19, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_MULTI_PWR, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -623,7 +624,7 @@ namespace BelveTia
         public uint GetTxPower(ref UInt32 power_an1, ref UInt32 power_an2, ref UInt32 power_an3, ref UInt32 power_an4
             , ref UInt32 power_an5, ref UInt32 power_an6, ref UInt32 power_an7, ref UInt32 power_an8)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x18, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_MULTI_PWR, null)) == false)
             {
                 return 1;
             }
@@ -647,7 +648,7 @@ namespace BelveTia
             byte[] uSession = new byte[1];
             uSession[0] = (byte)session;
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x2F, uSession)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_SESSION, uSession)) == false)
             {
                 return 1;
             }
@@ -656,7 +657,7 @@ namespace BelveTia
 
         public uint GetSession(ref Types.SessionType session)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x2E, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_SESSION, null)) == false)
             {
                 return 1;
             }
@@ -728,7 +729,7 @@ namespace BelveTia
                 cmdData[1] *= 10;
             }
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x12, cmdData)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_CH, cmdData)) == false)
             {
                 return 1;
             }
@@ -737,7 +738,7 @@ namespace BelveTia
 
         public uint GetChannel(ref UInt32 channel)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x11, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_CH, null)) == false)
             {
                 return 1;
             }
@@ -754,7 +755,7 @@ namespace BelveTia
         /// </summary>
         public uint SetQuery(Types.DRType dr, Types.MType m, Types.TRextType trext, Types.SelType sel, Types.SessionType session, Types.TargetABType target, Types.QType q)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x0E, pr200.BuildQryRcpPacket(dr, m, trext, sel, session, target, q))) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_C_QRY_PARM, pr200.BuildQryRcpPacket(dr, m, trext, sel, session, target, q))) == false)
             {
                 return 1;
             }
@@ -763,7 +764,7 @@ namespace BelveTia
 
         public uint GetQuery(ref Types.DRType dr, ref Types.MType m, ref Types.TRextType trext, ref Types.SelType sel, ref Types.SessionType session, ref Types.TargetABType target, ref Types.QType q)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x0D, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_C_QRY_PARM, null)) == false)
             {
                 return 1;
             }
@@ -793,7 +794,7 @@ namespace BelveTia
             data[1] = 4;
             data[2] = 7;
             data[3] = 2;
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x35, data)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_ANTICOL_MODE, data)) == false)
             {
                 return 1;
             }
@@ -802,7 +803,7 @@ namespace BelveTia
 
         public uint GetAntiCollisionMode(ref Types.AntiCollisionMode anticollisionmode)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x34, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_ANTICOL_MODE, null)) == false)
             {
                 return 1;
             }
@@ -864,7 +865,7 @@ namespace BelveTia
             PR200Tools.Append((ushort)time_an8);
 
             // Command 31 (0x1F) sets the times and 30 (0x1E) reads them.
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 31, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_MULTI_READTIME, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -873,7 +874,7 @@ namespace BelveTia
 
         public uint GetReadTime(ref UInt32 time_an1, ref UInt32 time_an2, ref UInt32 time_an3, ref UInt32 time_an4, ref UInt32 time_an5, ref UInt32 time_an6, ref UInt32 time_an7, ref UInt32 time_an8)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 30, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_MULTI_READTIME, null)) == false)
             {
                 return 1;
             }
@@ -1291,7 +1292,7 @@ namespace BelveTia
             }
 
             // A mode not listed above leaves bytes 1-4 at zero and is still sent.
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 51, cmdData)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_MODULATION, cmdData)) == false)
             {
                 return 1;
             }
@@ -1300,7 +1301,7 @@ namespace BelveTia
 
         public uint GetModulation(ref Types.ModulationMode modulationMode)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x32, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_MODULATION, null)) == false)
             {
                 return 1;
             }
@@ -1333,7 +1334,7 @@ namespace BelveTia
 
             // Fetches the current block so that read time, sense time, RF level, FH, LBT and CW
             // can be sent back unchanged.
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x13, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_FH_LBT, null)) == false)
             {
                 return 1;
             }
@@ -1348,7 +1349,7 @@ namespace BelveTia
             PR200Tools.Append((ushort)PR200Handler.getfh);
             PR200Tools.Append((ushort)PR200Handler.getlbt);
             PR200Tools.Append((ushort)PR200Handler.getcw);
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x14, PR200Tools.GetByteArray())) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_SET_FH_LBT, PR200Tools.GetByteArray())) == false)
             {
                 return 1;
             }
@@ -1365,7 +1366,7 @@ namespace BelveTia
 
         public uint GetIdelTime(ref UInt32 idelTime)
         {
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0x13, null)) == false)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_CMD_GET_FH_LBT, null)) == false)
             {
                 return 1;
             }
@@ -1386,7 +1387,7 @@ namespace BelveTia
         public bool UpdateRegistry()
         {
             byte[] data = { 0x01 };
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(0, 0xD2, data)) != true)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByte(RCP_MSG_CMD, RCP_UPDATE_FLASH, data)) != true)
             {
                 return false;
             }
@@ -1403,7 +1404,7 @@ namespace BelveTia
             txData[0] = 0x00;
             txData[1] = 0x00;
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByteByUpdate(0, 0xB1, txData)) != true)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketByteByUpdate(RCP_MSG_CMD, RCP_CMD_SET_DOWNLOAD, txData)) != true)
             {
                 return false;
             }
