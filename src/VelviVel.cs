@@ -1436,18 +1436,18 @@ namespace BelveTia
             // Fewer than 6 bytes makes this negative and the array allocation throws.
             int totallen = str16Array.Length - 6;
 
-            byte[] Length = new byte[2];
-            byte[] IData = new byte[totallen];
+            byte[] recordLength = new byte[2];
+            byte[] recordData = new byte[totallen];
 
-            Length[0] = Convert.ToByte("0x" + str16Array[1], 16);
-            Length[1] = Convert.ToByte("0x" + str16Array[2], 16);
+            recordLength[0] = Convert.ToByte("0x" + str16Array[1], 16);
+            recordLength[1] = Convert.ToByte("0x" + str16Array[2], 16);
 
             for (int i = 0; i < totallen; i++)
             {
-                IData[i] = Convert.ToByte("0x" + str16Array[4 + i], 16);
+                recordData[i] = Convert.ToByte("0x" + str16Array[4 + i], 16);
             }
 
-            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketBytesByUpdate(0x57, Length, IData)) != true)
+            if (PR200RcpProtocolHandler.Instance.SendBytePkt(PR200RcpProtocolHandler.Instance.BuildCmdPacketBytesByUpdate(0x57, recordLength, recordData)) != true)
             {
                 return false;
             }
